@@ -37,10 +37,10 @@ namespace PELDATIX
             if (_devHandle == null)
                 throw new JYDriverException(JYDriverExceptionPublic.InitializeFailed, "初始化失败，请检查board number或硬件连接！");
 
+            _channelID       = chnId;
             if (_channelID != 0 && _channelID != 2)
                 throw new JYDriverException(JYDriverExceptionPublic.InitializeFailed, "计数器：" + _channelID + ",不支持CI操作！");
 
-            _channelID       = chnId;
             // Defaults: counter mode, internal clock and gate, rising edge, counting up from 0.
             // Measurement defaults to a single period on the internal clock.
             Counter          = new Counter();

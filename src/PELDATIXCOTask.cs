@@ -255,9 +255,9 @@ namespace PELDATIX
                             _devHandle.wPart1Cfg = 0x1;
                         break;
                     case 1:
-                        // Counter 1 is refused only when DI line 1 is held and port 1 is already
+                        // Counter 1 is refused only when its DO line is held and port 1 is already
                         // set to 0x8.
-                        if (_devHandle.DILineReserved[1] && _devHandle.wPart1Cfg == 0x8)
+                        if (_devHandle.DOLineReserved[1] && _devHandle.wPart1Cfg == 0x8)
                             return JYErrorCode.HardwareResourceReserved;
                         _devHandle.DOLineReserved[1] = true;
                         _devHandle.wPart1Cfg = 0x8;
