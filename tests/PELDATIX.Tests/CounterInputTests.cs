@@ -14,6 +14,19 @@ namespace PELDATIX.Tests
             return value;
         }
 
+        /// <summary>
+        /// How much the count rose between two reads about milliseconds apart, and the seconds
+        /// that bracket both reads.
+        /// </summary>
+        private static (uint rise, double seconds) RiseDuring(PELDATIXCITask ci, int milliseconds)
+        {
+            var watch = Stopwatch.StartNew();
+            uint first = Read(ci);
+            Thread.Sleep(milliseconds);
+            uint second = Read(ci);
+            return (second - first, watch.Elapsed.TotalSeconds);
+        }
+
         [Fact]
         public void CountingTheInternalClockRisesByTheTicksElapsed()
         {
@@ -21,12 +34,8 @@ namespace PELDATIX.Tests
             ci.Start();
             try
             {
-                var watch = Stopwatch.StartNew();
-                uint first = Read(ci);
-                Thread.Sleep(50);
-                uint second = Read(ci);
-                double seconds = watch.Elapsed.TotalSeconds;
-                Assert.InRange((second - first) / 40e6, seconds - 0.02, seconds);
+                var (rise, seconds) = RiseDuring(ci, 50);
+                Assert.InRange(rise / 40e6, seconds - 0.02, seconds);
             }
             finally
             {
@@ -65,12 +74,9 @@ namespace PELDATIX.Tests
             ci.Start();
             try
             {
-                var watch = Stopwatch.StartNew();
-                uint first = Read(ci);
-                Thread.Sleep(100);
-                uint second = Read(ci);
-                double pulses = watch.Elapsed.TotalSeconds * 10000;
-                Assert.InRange(second - first, pulses - 200, pulses + 1);
+                var (rise, seconds) = RiseDuring(ci, 100);
+                double pulses = seconds * 10000;
+                Assert.InRange(rise, pulses - 200, pulses + 1);
             }
             finally
             {
