@@ -33,7 +33,7 @@ namespace PELDATIX
         {
             // Both trigger objects are created whatever Type is, so changing Type later needs no
             // new objects and neither is null at first.
-            Digital = new AIDigitalTrigger(PELDATIX.AIDigitalTriggerEdge.Rising, AITriggerGate.None);
+            Digital = new AIDigitalTrigger(PELDATIX.AIDigitalTriggerEdge.Rising, gate);
             // Analog defaults to CH0 above level 0.1; Analog may be replaced, Digital cannot.
             Analog = new AIAnalogTrigger(AIAnalogTriggerSource.CH0,AIAnalogTriggerCondition.AboveLevel,0.1);
             Type = type;

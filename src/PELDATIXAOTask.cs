@@ -76,11 +76,12 @@ namespace PELDATIX
             get { return this._adjustedUpdateRate; }
             set
             {
-                // Rounds the requested rate to the nearest exact divisor of the board clock. This
-                // also resets the default buffer length to ten seconds of samples, but Start
-                // recomputes it.
+                // Rounds the requested rate to the nearest exact divisor of the board clock. Unless
+                // the caller set the buffer length, this also resets it to ten seconds of samples,
+                // but Start recomputes it.
                 this._adjustedUpdateRate = this._devHandle.BoardClkRate / Math.Round(this._devHandle.BoardClkRate / value);
-                this._bufLenInSamples = (int)(value * 10);
+                if (!this._bufferLenSetByUser)
+                    this._bufLenInSamples = (int)(value * 10);
             }
         }
 
@@ -243,7 +244,7 @@ namespace PELDATIX
         {
             this._threadException.ReportThreadExceptions();
             // Two bytes per short code, interleaved by channel in the order the channels were
-            // added. This unmanaged block is not freed in this method.
+            // added. This unmanaged block is freed once WriteRawData has copied it.
             IntPtr pShortBuf = Marshal.AllocHGlobal(samplesToWrite * this.Channels.Count * 2);
             for (int i = 0; i < this.Channels.Count; i++)
             {
@@ -255,7 +256,14 @@ namespace PELDATIX
                 }
             }
 
-            this.WriteRawData(pShortBuf, samplesToWrite, timeout);
+            try
+            {
+                this.WriteRawData(pShortBuf, samplesToWrite, timeout);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(pShortBuf);
+            }
             GC.Collect();
         }
 
@@ -412,84 +420,101 @@ namespace PELDATIX
                     throw new ArgumentOutOfRangeException();
             }
 
-            // The local ring must hold at least one full adjusted write, so the buffer length only
-            // grows here and never shrinks.
-            if (adjustBuf != IntPtr.Zero && numAdjustedLength > this._bufLenInSamples)
+            // The padded or repeated copy made above is freed on every way out; the caller's own
+            // buffer is not.
+            try
             {
-                this._bufLenInSamples = (int)numAdjustedLength;
-            }
-
-            int theChDuratNum = 0;
-            //  Mark and UnMark must called under lock protection
-            lock (this._startedLock)
-            {
-                // A wrapping waveform is fixed at Start, so any further write after the task has
-                // started is rejected.
-                if (this.Mode == AOMode.ContinuousWrapping
-                    && _startedLock.Marked)
+                // The local ring must hold at least one full adjusted write, so the buffer length
+                // only grows here and never shrinks. A started task's ring keeps its size, so a
+                // write larger than it is refused.
+                if (adjustBuf != IntPtr.Zero && numAdjustedLength > this._bufLenInSamples)
                 {
-                    throw new JYDriverException(JYDriverExceptionPublic.IncorrectCallOrder);
-                }
-
-                //  时钟未启动，说明是第一次启动，先将数据写入本地缓冲
-                if (!this._startedLock.Marked
-                    && !this._aoStarted)
-                {
-                    // Expand Circular buffer if the size is ok.
-                    if (this._localBuffer.BufferSize < this._bufLenInSamples * this.Channels.Count)
+                    if (this._aoStarted)
                     {
-                        this._localBuffer.Dispose();
-                        this._localBuffer = new CircularBufferEx<short>(this._bufLenInSamples * this.Channels.Count);
+                        throw new JYDriverException(JYDriverExceptionPublic.UserBufferError);
                     }
-                    this._localBuffer.Clear();
-                    this._localBuffer.Enqueue(adjustBuf, 0, (int)numAdjustedLength * this.Channels.Count);
-                    theChDuratNum = (int)numAdjustedLength;
-                    JYLog.Print(JYLogLevel.DEBUG, "First Write {0} Samples...", theChDuratNum);
-                    return;
-                }
-            }
-
-            this._threadException.ReportThreadExceptions();
-
-            //  这里必须保护,防止条件达成时但未调用WaitEnqueue等待，导致一直无法激活
-            bool isTimeOut = false;
-            lock (this._waitLock)
-            {
-                // The event is built and queued under _waitLock, so the writer thread cannot miss
-                // a state change between the check and the wait. It fires when the task finishes
-                // or when the ring has room for the whole adjusted block.
-                var waitUntilAvailableEvent = new WaitEvent(() => TaskDone || AvaliableLenInSamples >= numAdjustedLength);
-                if (!waitUntilAvailableEvent.EnqueueWait(this.EventQueue, timeout))  //  return false if timeouted.
-                {
-                    isTimeOut = true;
+                    this._bufLenInSamples = (int)numAdjustedLength;
                 }
 
-                // The room is re-checked after the wait, because EnqueueWait may have returned on
-                // timeout or on task completion rather than on space becoming free.
-                if (this.AvaliableLenInSamples < numAdjustedLength
-                    || this.TaskDone)
+                int theChDuratNum = 0;
+                //  Mark and UnMark must called under lock protection
+                lock (this._startedLock)
                 {
-                    JYLog.Print(JYLogLevel.ERROR, "写入失败，TaskDone={0}, isTimeout={1}", this.TaskDone, isTimeOut);
-                    if (this.TaskDone)
+                    // A wrapping waveform is fixed at Start, so any further write after the task has
+                    // started is rejected.
+                    if (this.Mode == AOMode.ContinuousWrapping
+                        && _startedLock.Marked)
+                    {
                         throw new JYDriverException(JYDriverExceptionPublic.IncorrectCallOrder);
-                    else
-                        throw new JYDriverException(JYDriverExceptionPublic.TimeOut);
+                    }
+
+                    //  时钟未启动，说明是第一次启动，先将数据写入本地缓冲
+                    if (!this._startedLock.Marked
+                        && !this._aoStarted)
+                    {
+                        // Expand Circular buffer if the size is ok.
+                        if (this._localBuffer.BufferSize < this._bufLenInSamples * this.Channels.Count)
+                        {
+                            this._localBuffer.Dispose();
+                            this._localBuffer = new CircularBufferEx<short>(this._bufLenInSamples * this.Channels.Count);
+                        }
+                        this._localBuffer.Clear();
+                        this._localBuffer.Enqueue(adjustBuf, 0, (int)numAdjustedLength * this.Channels.Count);
+                        theChDuratNum = (int)numAdjustedLength;
+                        JYLog.Print(JYLogLevel.DEBUG, "First Write {0} Samples...", theChDuratNum);
+                        return;
+                    }
                 }
 
-                //提交数据
-                this._localBuffer.Enqueue(adjustBuf, 0, (int)numAdjustedLength * this.Channels.Count);
-                JYLog.Print(JYLogLevel.DEBUG, "{0}个通道，写入{1}个点到本地缓冲！", Channels.Count, numAdjustedLength);
+                this._threadException.ReportThreadExceptions();
+
+                //  这里必须保护,防止条件达成时但未调用WaitEnqueue等待，导致一直无法激活
+                bool isTimeOut = false;
+                lock (this._waitLock)
+                {
+                    // The event is built and queued under _waitLock, so the writer thread cannot miss
+                    // a state change between the check and the wait. It fires when the task finishes
+                    // or when the ring has room for the whole adjusted block.
+                    var waitUntilAvailableEvent = new WaitEvent(() => TaskDone || AvaliableLenInSamples >= numAdjustedLength);
+                    if (!waitUntilAvailableEvent.EnqueueWait(this.EventQueue, timeout))  //  return false if timeouted.
+                    {
+                        isTimeOut = true;
+                    }
+
+                    // The room is re-checked after the wait, because EnqueueWait may have returned on
+                    // timeout or on task completion rather than on space becoming free.
+                    if (this.AvaliableLenInSamples < numAdjustedLength
+                        || this.TaskDone)
+                    {
+                        JYLog.Print(JYLogLevel.ERROR, "写入失败，TaskDone={0}, isTimeout={1}", this.TaskDone, isTimeOut);
+                        if (this.TaskDone)
+                            throw new JYDriverException(JYDriverExceptionPublic.IncorrectCallOrder);
+                        else
+                            throw new JYDriverException(JYDriverExceptionPublic.TimeOut);
+                    }
+
+                    //提交数据
+                    this._localBuffer.Enqueue(adjustBuf, 0, (int)numAdjustedLength * this.Channels.Count);
+                    JYLog.Print(JYLogLevel.DEBUG, "{0}个通道，写入{1}个点到本地缓冲！", Channels.Count, numAdjustedLength);
+                }
+
+                GC.Collect();
+
+                // Underflow is reported on the next write, after the data has already been queued, and
+                // the flag is cleared so it is raised only once.
+                if (this._isUnderflow)
+                {
+                    this._isUnderflow = false;
+                    JYLog.Print(JYLogLevel.ERROR, "Buffer UnderFlow! ");
+                    throw new JYDriverException(JYDriverExceptionPublic.BufferDownflow);
+                }
             }
-
-            GC.Collect();
-
-            // Underflow is reported on the next write, after the data has already been queued, and
-            // the flag is cleared so it is raised only once.
-            if (this._isUnderflow)
+            finally
             {
-                this._isUnderflow = false;
-                JYLog.Print(JYLogLevel.ERROR, "Buffer UnderFlow! ");
-                throw new JYDriverException(JYDriverExceptionPublic.BufferDownflow);
+                if (adjustBuf != buf)
+                {
+                    Marshal.FreeHGlobal(adjustBuf);
+                }
             }
         }
 
@@ -595,6 +620,10 @@ namespace PELDATIX
 
             if (adjustBuf != null && adjustBuf.GetLength(0) > this._bufLenInSamples)
             {
+                if (this._aoStarted)
+                {
+                    throw new JYDriverException(JYDriverExceptionPublic.UserBufferError);
+                }
                 this._bufLenInSamples = adjustBuf.GetLength(0);
             }
 
@@ -1153,24 +1182,28 @@ namespace PELDATIX
 
         private void ActivateWaitEvents()
         {
-            //  Check whether the wait event has been satisfied.
-            for (int i = 0; i < this.EventQueue.Count; i++)
+            //  Check whether the wait event has been satisfied. The user's thread enqueues its
+            //  wait events under the same lock.
+            lock (this.EventQueue)
             {
-                WaitEvent evt = this.EventQueue.Dequeue();
-
-                if (!evt.IsEnabled)
-                    continue;
-
-                // Once the task is done every waiter is released, so blocked writes return and can
-                // report IncorrectCallOrder.
-                if (this.TaskDone //  任务完成，强制激活
-                    || evt.ConditionHandler())  //  回调方法返回 true
+                for (int i = 0; i < this.EventQueue.Count; i++)
                 {
-                    evt.Set();
-                }
-                else
-                {
-                    this.EventQueue.Enqueue(evt);
+                    WaitEvent evt = this.EventQueue.Dequeue();
+
+                    if (!evt.IsEnabled)
+                        continue;
+
+                    // Once the task is done every waiter is released, so blocked writes return and can
+                    // report IncorrectCallOrder.
+                    if (this.TaskDone //  任务完成，强制激活
+                        || evt.ConditionHandler())  //  回调方法返回 true
+                    {
+                        evt.Set();
+                    }
+                    else
+                    {
+                        this.EventQueue.Enqueue(evt);
+                    }
                 }
             }
         }

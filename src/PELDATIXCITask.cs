@@ -19,8 +19,8 @@ namespace PELDATIX
         /// </summary>
         private int                 _channelID; // 0 or 2
         /// <summary>
-        /// True from a successful Start until Stop. It gates ReadCounter and makes Start and Stop
-        /// no-ops when repeated.
+        /// True from the moment ConfigCI reserves the lines until Stop. It gates ReadCounter and
+        /// makes Start and Stop no-ops when repeated.
         /// </summary>
         private bool                _ciStarted;
 
@@ -113,8 +113,8 @@ namespace PELDATIX
             // One start time covers both loops, so the whole wait is bounded by about 10 seconds
             // in total, not 10 seconds per loop.
             var start = DateTime.Now;
-            // Waits for the first nonzero count. If none arrives within the time limit, the loop
-            // still exits and the result is computed from whatever is read next.
+            // Waits for the first nonzero count. If none arrives within the time limit, the task
+            // is stopped and TimeOut is thrown.
             while (true)
             {
                 ReadCounter(ref ticks1);
@@ -123,13 +123,16 @@ namespace PELDATIX
 
                 var timeSpan = DateTime.Now - start;
                 if (timeSpan.TotalMilliseconds > 10000)
-                    break;
+                {
+                    Stop();
+                    throw new JYDriverException(JYDriverExceptionPublic.TimeOut);
+                }
 
                 Thread.Sleep(1);
             }
 
             // Repeats two reads 10 ms apart until they match. The count is taken as settled once
-            // it stops changing.
+            // it stops changing; one that never settles in time ends in TimeOut as well.
             do
             {
                 ReadCounter(ref ticks1);
@@ -141,7 +144,10 @@ namespace PELDATIX
 
                 var timeSpan = DateTime.Now - start;
                 if (timeSpan.TotalMilliseconds > 10000)
-                    break;
+                {
+                    Stop();
+                    throw new JYDriverException(JYDriverExceptionPublic.TimeOut);
+                }
 
             } while (true);
 
@@ -166,8 +172,8 @@ namespace PELDATIX
             if (_ciStarted) return;
 
             int result;
-            // ConfigCI reserves lines before any hardware call fails. The error path therefore
-            // goes through Stop, which only releases lines once _ciStarted has been set.
+            // ConfigCI reserves lines before any hardware call fails and then sets _ciStarted, so
+            // the error path's Stop releases them.
             if ((result = ConfigCI()) < 0)
                 goto ErrorEnd;
 
@@ -256,10 +262,10 @@ namespace PELDATIX
 
             if (Counter.GateSource == CIGateSource.Internal && Mode == CIMode.Counter)
             {
-                result = USB61903Import.UD_GPTC_Control(_devHandle.CardID, (ushort)_channelID, 0, 1);
+                result = USB61903Import.UD_GPTC_Control(_devHandle.CardID, (ushort)_channelID, 0, 0);
                 if(result < 0)
                 {
-                    JYLog.Print(JYLogLevel.ERROR, "UD_GPTC_Control IntGate 1 Error,Code={0}", result);
+                    JYLog.Print(JYLogLevel.ERROR, "UD_GPTC_Control IntGate 0 Error,Code={0}", result);
                     throw new JYDriverException(result);
                 }
             }
@@ -309,6 +315,8 @@ namespace PELDATIX
                 default:
                     break;
             }
+            // The lines are held from here on: Stop releases them if a later step fails.
+            _ciStarted = true;
             // A port word still 0 is given a default value before the port configuration call is
             // made.
             if (_devHandle.wPart1Cfg == 0)

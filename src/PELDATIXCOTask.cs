@@ -159,8 +159,8 @@ namespace PELDATIX
 
             _coStarted = true;
             return;
-        // Stop releases the lines only if the task was already marked started. Before that point
-        // it returns early.
+        // ConfigCO marks the task started once it has reserved the lines, so Stop releases them
+        // here.
         ErrorEnd:
             Stop();
             throw new JYDriverException(result);
@@ -282,6 +282,8 @@ namespace PELDATIX
                     default:
                         break;
                 }
+                // The lines are held from here on: Stop releases them if a later step fails.
+                _coStarted = true;
 
                 // A port word still 0 is given a default value before the port configuration call.
                 if (_devHandle.wPart1Cfg == 0)

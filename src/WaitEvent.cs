@@ -48,12 +48,14 @@ namespace PELDATIX
         }
 
         /// <summary>
-        /// Puts the event on the queue for the writer thread to set, then waits as Wait does.
+        /// Puts the event on the queue for the writer thread to set, under the queue's own lock, which
+        /// the writer thread takes too, then waits as Wait does.
         /// </summary>
         public bool EnqueueWait(Queue<WaitEvent> queue, int timeoutMs)
         {
             IsEnabled = true;
-            queue.Enqueue(this);
+            lock (queue)
+                queue.Enqueue(this);
             bool done = Wait(timeoutMs);
             IsEnabled = false;
             return done;

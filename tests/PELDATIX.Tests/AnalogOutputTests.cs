@@ -175,6 +175,7 @@ namespace PELDATIX.Tests
         {
             var ao = Channel0Task(AOMode.ContinuousNoWrapping);
             ao.BufLenInSamples = 40960;
+            ao.UpdateRate = 100000; // keeps the buffer length set before it
             ao.WriteData(Enumerable.Repeat(1.0, 30720).ToArray());
             ao.Start();
             try

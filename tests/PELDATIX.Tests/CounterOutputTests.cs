@@ -77,11 +77,13 @@ namespace PELDATIX.Tests
             external.Clock.Source = COClockSource.External;
             Board.ThrowsCode(JYErrorCode.ErrorParam, external.Start);
 
-            // The only test on counter 3: a Start that fails after ConfigCO reserved the lines
-            // leaves them reserved.
+            // A Start that fails after ConfigCO reserved the lines releases them again.
             var fullDuty = new PELDATIXCOTask(0, 3) { Mode = COMode.ContGatedPulseGenPWM };
             fullDuty.Pulse.DutyCycleFrequency.DutyCycle = 1;
             Board.ThrowsCode(JYErrorCode.ErrorParam, fullDuty.Start);
+            fullDuty.Pulse.DutyCycleFrequency.DutyCycle = 0.5;
+            fullDuty.Start();
+            fullDuty.Stop();
         }
 
         [Fact]
