@@ -381,11 +381,11 @@ namespace PELDATIX
                         // or reaches 20480 samples, whichever happens first. Example: 1000 samples
                         // becomes 21 copies = 21000, which stops the loop on the size limit even
                         // though 21000 is not a multiple of 512.
-                        while (saveToWrite % 512 != 0 || saveToWrite < 2 * 1024 * 10)
+                        while (saveToWrite % this._devHandle.AODBFBlockSize != 0 || saveToWrite < this._doublebufferSizeMin)
                         {
                             times++;
                             saveToWrite += sampleToWrite;
-                            if (saveToWrite >= 2 * 1024 * 10)
+                            if (saveToWrite >= this._doublebufferSizeMin)
                             {
                                 break;
                             }
@@ -580,12 +580,12 @@ namespace PELDATIX
                         int times = 1;
                         int saveToWrite = buf.GetLength(0);
 
-                        while (saveToWrite % 512 != 0 || saveToWrite < 2 * 1024 * 10)
+                        while (saveToWrite % this._devHandle.AODBFBlockSize != 0 || saveToWrite < this._doublebufferSizeMin)
                         {
                             times++;
                             saveToWrite += buf.GetLength(0);
 
-                            if (saveToWrite >= 2 * 1024 * 10)
+                            if (saveToWrite >= this._doublebufferSizeMin)
                             {
                                 break;
                             }
@@ -820,9 +820,8 @@ namespace PELDATIX
             }
             else
             {
-                // 30720 equals _firstWriteSamples (3*1024*10), the smallest amount the first
-                // transfer needs.
-                if (_bufferLenSetByUser && _bufLenInSamples < 30720)
+                // _firstWriteSamples is the smallest amount the first transfer needs.
+                if (_bufferLenSetByUser && _bufLenInSamples < this._firstWriteSamples)
                 {
                     JYLog.Print(JYLogLevel.ERROR, "采样点缓冲区设置不能低于30720");
                     throw new JYDriverException(JYDriverExceptionPublic.UserBufferError);

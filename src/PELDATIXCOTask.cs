@@ -274,8 +274,8 @@ namespace PELDATIX
                         _devHandle.wPart2Cfg = _devHandle.wPart2Cfg == 0x80 ? (ushort)0x80 : (ushort)0x10;
                         break;
                     case 3:
-                        if (_devHandle.DOLineReserved[3] && _devHandle.wPart2Cfg == 128)
-                            return -5;
+                        if (_devHandle.DOLineReserved[3] && _devHandle.wPart2Cfg == 0x80)
+                            return JYErrorCode.HardwareResourceReserved;
                         _devHandle.DOLineReserved[3] = true;
                         _devHandle.wPart2Cfg = 0x80;
                         break;
@@ -403,7 +403,7 @@ namespace PELDATIX
             result = USB61903Import.UD_GPTC_Control(_devHandle.CardID, (ushort)_channelID, 1, 0);
             if (result < 0)
                 return result;
-            return 0; // 配置计数任务成功
+            return JYErrorCode.NoError; // 配置计数任务成功
         }
     }
 }
