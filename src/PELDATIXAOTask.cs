@@ -356,7 +356,7 @@ namespace PELDATIX
                     {
                         for (int j = 0; j < this.Channels.Count; j++)
                         {
-                            *((short*)adjustBuf + i * this.Channels.Count + j) = (short)(*((short*)buf + i * this.Channels.Count + j));
+                            *((short*)adjustBuf + i * this.Channels.Count + j) = *((short*)buf + i * this.Channels.Count + j);
                         }
                     }
 
@@ -364,7 +364,7 @@ namespace PELDATIX
                     {
                         for (int j = 0; j < this.Channels.Count; j++)
                         {
-                            *((short*)adjustBuf + i * this.Channels.Count + j) = (short)(*((short*)buf + (saveToWrite - 1) * this.Channels.Count + j));
+                            *((short*)adjustBuf + i * this.Channels.Count + j) = *((short*)buf + (saveToWrite - 1) * this.Channels.Count + j);
                         }
                     }
 
@@ -737,7 +737,7 @@ namespace PELDATIX
                             (ushort)this.Channels[i].ChannelID,
                             buf[i]);
 
-                        if (aoStatus != (int)JYErrorCode.NoError)
+                        if (aoStatus != JYErrorCode.NoError)
                         {
                             this.Stop();
                             JYLog.Print(JYLogLevel.ERROR, "Write Single AO Failed! Code={0}", aoStatus);
@@ -845,7 +845,7 @@ namespace PELDATIX
 
             this._samplesWrittenPerChannel = 0;
             status = this.ConfigContAO();
-            if (status != (int)JYErrorCode.NoError)
+            if (status != JYErrorCode.NoError)
             {
                 JYLog.Print(JYLogLevel.ERROR, string.Format("ConfigContAO fail,error code={0}", status));
                 throw new JYDriverException(status);
@@ -914,7 +914,7 @@ namespace PELDATIX
                 out byte lyState,
                 out uint sampleCount);
             
-            if (error != (int)JYErrorCode.NoError)
+            if (error != JYErrorCode.NoError)
             {
                 JYLog.Print(JYLogLevel.WARN, "UD_AO_AsyncCheck Failed! Error Code:{0}", error);
             }
@@ -1050,7 +1050,7 @@ namespace PELDATIX
                 {
                     // Each transfer fills one half of the double buffer: half of the first write,
                     // which was _AODoubleBuffSize samples per channel times the channel count.
-                    bufPerTran = new short[(long)this._AODoubleBuffSize * this.Channels.Count / 2];
+                    bufPerTran = new short[this._AODoubleBuffSize * this.Channels.Count / 2];
                 }
                 catch (Exception e)
                 {
@@ -1073,7 +1073,7 @@ namespace PELDATIX
                     }
                     else
                     {
-                        this._samplesWrittenPerChannel += (int)this.SamplesToUpdate;
+                        this._samplesWrittenPerChannel += this.SamplesToUpdate;
                         this.TaskDone = true;
                         this.ActivateWaitEvents();
                         break;
@@ -1088,7 +1088,7 @@ namespace PELDATIX
                     try
                     {
                         //  取数据安全存储
-                        if (this._localBuffer.Dequeue(ref bufPerTran, (int)bufPerTran.Length) == -1)
+                        if (this._localBuffer.Dequeue(ref bufPerTran, bufPerTran.Length) == -1)
                         {
                             this._threadException.AppendThreadException(new JYDriverException(JYErrorCode.UserBufferError, "用户写入的数据不够"));
                         }
@@ -1103,7 +1103,7 @@ namespace PELDATIX
                             this._localBuffer.Enqueue(bufPerTran);
                         }
 
-                        this._samplesWrittenPerChannel += (int)(bufPerTran.Length / this.Channels.Count);
+                        this._samplesWrittenPerChannel += bufPerTran.Length / this.Channels.Count;
                     }
                     catch (Exception e)
                     {
@@ -1176,7 +1176,7 @@ namespace PELDATIX
                 return -2;
             }
 
-            return (int)JYErrorCode.NoError;
+            return JYErrorCode.NoError;
         }
 
         private void ActivateWaitEvents()
@@ -1220,7 +1220,7 @@ namespace PELDATIX
                 || rangeLow < -10.0
                 || rangeHigh > 10.0)
             {
-                return (int)JYErrorCode.ErrorParam;
+                return JYErrorCode.ErrorParam;
             }
 
             return 1;
@@ -1245,7 +1245,7 @@ namespace PELDATIX
                 if (UpdateRate > maxRate) 
                 {
                     JYLog.Print(JYLogLevel.ERROR, "设置的更新率超过了最大更新率");
-                    return (int)JYErrorCode.ErrorParam;
+                    return JYErrorCode.ErrorParam;
                 }
 
                 // The scan interval is counted in board clock ticks. UpdateRate was already
@@ -1255,7 +1255,7 @@ namespace PELDATIX
 
                 if (this.Trigger.Type == AOTriggerType.Digital)
                 {
-                    aoSource |= (ushort)(0x01 << 4);
+                    aoSource |= 0x01 << 4;
                     if (this.Trigger.Delay == 0)
                     {
                         aoSource |= 0x00 << 0;
@@ -1313,7 +1313,7 @@ namespace PELDATIX
             {
                 case AOMode.Single:
                     this._enableAODbfMode = false;
-                    return (int)JYErrorCode.CannotCall;
+                    return JYErrorCode.CannotCall;
                 case AOMode.ContinuousWrapping:
                     if (chCount % this._devHandle.AODBFBlockSize == 0)
                     {
@@ -1355,7 +1355,7 @@ namespace PELDATIX
             short status = USB61903Import.UD_AO_AsyncDblBufferMode(this._devHandle.CardID,
                                                                   this._enableAODbfMode,
                                                                   this._enableAORetrigger);
-            if (status < (int)JYErrorCode.NoError)
+            if (status < JYErrorCode.NoError)
             {
                 return status;
             }
@@ -1422,9 +1422,9 @@ namespace PELDATIX
             short error = USB61903Import.UD_AO_AsyncDblBufferHalfReady(this._devHandle.CardID,
                 out bufferID);
 
-            if (error != (int)JYErrorCode.NoError)
+            if (error != JYErrorCode.NoError)
             {
-                this._threadException.AppendThreadException(new JYDriverException((int)error, "Inner Exception"));
+                this._threadException.AppendThreadException(new JYDriverException(error, "Inner Exception"));
                 return false;
             }
 
@@ -1438,9 +1438,9 @@ namespace PELDATIX
             error = USB61903Import.UD_AO_AsyncCheck(this._devHandle.CardID,
                                        out byte bufferID,
                                        out uint accessCnt);
-            if (error != (int)JYErrorCode.NoError)
+            if (error != JYErrorCode.NoError)
             {
-                this._threadException.AppendThreadException(new JYDriverException((int)error, "Inner Exception"));
+                this._threadException.AppendThreadException(new JYDriverException(error, "Inner Exception"));
             }
 
             if (!_aoStarted)
