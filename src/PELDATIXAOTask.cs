@@ -345,14 +345,13 @@ namespace PELDATIX
             switch (this.Mode)
             {
                 case AOMode.Finite:
-                    saveToWrite = sampleToWrite;
                     // Finite output is rounded up to a whole number of hardware blocks. The extra
                     // samples repeat the last written point, so the output holds its final value
                     // instead of jumping.
-                    numAdjustedLength = GetNearestOfMBlocksize((uint)saveToWrite, this._devHandle.AODBFBlockSize);
+                    numAdjustedLength = GetNearestOfMBlocksize((uint)sampleToWrite, this._devHandle.AODBFBlockSize);
                     adjustBuf = Marshal.AllocHGlobal((int)numAdjustedLength * this.Channels.Count * 2);
 
-                    for (int i = 0; i < saveToWrite; i++)
+                    for (int i = 0; i < sampleToWrite; i++)
                     {
                         for (int j = 0; j < this.Channels.Count; j++)
                         {
@@ -360,11 +359,11 @@ namespace PELDATIX
                         }
                     }
 
-                    for (int i = saveToWrite; i < (int)numAdjustedLength; i++)
+                    for (int i = sampleToWrite; i < (int)numAdjustedLength; i++)
                     {
                         for (int j = 0; j < this.Channels.Count; j++)
                         {
-                            *((short*)adjustBuf + i * this.Channels.Count + j) = *((short*)buf + (saveToWrite - 1) * this.Channels.Count + j);
+                            *((short*)adjustBuf + i * this.Channels.Count + j) = *((short*)buf + (sampleToWrite - 1) * this.Channels.Count + j);
                         }
                     }
 
@@ -436,7 +435,6 @@ namespace PELDATIX
                     this._bufLenInSamples = (int)numAdjustedLength;
                 }
 
-                int theChDuratNum = 0;
                 //  Mark and UnMark must called under lock protection
                 lock (this._startedLock)
                 {
@@ -460,8 +458,7 @@ namespace PELDATIX
                         }
                         this._localBuffer.Clear();
                         this._localBuffer.Enqueue(adjustBuf, 0, (int)numAdjustedLength * this.Channels.Count);
-                        theChDuratNum = (int)numAdjustedLength;
-                        JYLog.Print(JYLogLevel.DEBUG, "First Write {0} Samples...", theChDuratNum);
+                        JYLog.Print(JYLogLevel.DEBUG, "First Write {0} Samples...", numAdjustedLength);
                         return;
                     }
                 }
@@ -674,11 +671,9 @@ namespace PELDATIX
                     isTimeOut = true;
                 }
 
-                int taskwait = this.AvaliableLenInSamples;
-
                 if (adjustBuf != null)
                 {
-                    if (taskwait < (adjustBuf.Length / Channels.Count)
+                    if (this.AvaliableLenInSamples < (adjustBuf.Length / Channels.Count)
                         || TaskDone)
                     {
                         JYLog.Print(JYLogLevel.ERROR, "写入失败，TaskDone={0}, isTimeout={1}", this.TaskDone, isTimeOut);
@@ -760,8 +755,7 @@ namespace PELDATIX
                 // in Single mode.
                 if (this.Mode == AOMode.Single && this.Channels.Count == 1)
                 {
-                    double[] tmpBuf = new double[] { buf };
-                    this.WriteSinglePoint(tmpBuf);
+                    this.WriteSinglePoint(new double[] { buf });
                 }
                 else
                 {
@@ -930,7 +924,7 @@ namespace PELDATIX
                 }
             }
 
-            var status1 = USB61903Import.UD_AO_ContWriteMultiChannels(this._devHandle.CardID,
+            status = USB61903Import.UD_AO_ContWriteMultiChannels(this._devHandle.CardID,
                                                           (ushort)this.Channels.Count,
                                                           this.GetChannelArray(),
                                                           this._AOWriteBuffer,
@@ -942,7 +936,7 @@ namespace PELDATIX
             // The order matters here. TaskDone=false also sets _aoStarted, the thread is started
             // before Mark, and Mark is what makes later writes take the waiting path instead of
             // the first-write path.
-            if (status1 >= 0)
+            if (status >= 0)
             {
                 this._aoStarted = true;
                 this.TaskDone = false;
@@ -956,7 +950,7 @@ namespace PELDATIX
                 // The reservation is released on failure so that a later Start is not refused as
                 // HardwareResourceReserved.
                 this._devHandle.AOReserved = false;
-                throw new JYDriverException(status1);
+                throw new JYDriverException(status);
             }
         }
 
