@@ -158,9 +158,9 @@ namespace PELDATIX
             if (-1 == chnId)
             {
                 this.Channels.Clear();
-                var numOfAiChannel = this._devHandle.AOChannelCount;
+                var numOfAoChannel = this._devHandle.AOChannelCount;
 
-                for (int i = 0; i < numOfAiChannel; i++)
+                for (int i = 0; i < numOfAoChannel; i++)
                 {
                     var channel = new AOChannel(i, rangeLow, rangeHigh);
                     this.Channels.Add(channel);
@@ -274,19 +274,19 @@ namespace PELDATIX
             // the [sample, channel] layout that WriteRawData(short[,]) checks and copies.
             int numberOfChannels = buf.GetLength(0);
             int numberOfSamples = buf.GetLength(1);
-            short[,] pShortBuf = new short[buf.GetLength(0), buf.GetLength(1)];
+            short[,] shortBuf = new short[buf.GetLength(0), buf.GetLength(1)];
 
             for (int i = 0; i < numberOfChannels; i++)
             {
                 for (int j = 0; j < numberOfSamples; j++)
                 {
                     //  Transfer range ±10V to 0～65535(0x0～0xFFFF)
-                    pShortBuf[i, j] = (short)((ushort)((buf[i, j] + 10) / 20 * UInt16.MaxValue) + short.MinValue);
+                    shortBuf[i, j] = (short)((ushort)((buf[i, j] + 10) / 20 * UInt16.MaxValue) + short.MinValue);
                 }
             }
 
-            this.WriteRawData(pShortBuf, timeout);
-            pShortBuf = null;
+            this.WriteRawData(shortBuf, timeout);
+            shortBuf = null;
             GC.Collect();
         }
 
@@ -296,19 +296,19 @@ namespace PELDATIX
             // Rows are samples and columns are channels, so buf must be interleaved per sample.
             // Any trailing values that do not fill a whole row are dropped by the integer
             // division.
-            short[,] pShortBuf = new short[buf.Length / this.Channels.Count, this.Channels.Count];
+            short[,] shortBuf = new short[buf.Length / this.Channels.Count, this.Channels.Count];
 
             for (int i = 0; i < buf.Length / this.Channels.Count; i++)
             {
                 for (int j = 0; j < this.Channels.Count; j++)
                 {
                     //  Transfer range ±10V to 0～65535(0x0～0xFFFF)
-                    pShortBuf[i, j] = (short)((ushort)((buf[i * this.Channels.Count + j] + 10) / 20 * UInt16.MaxValue) + short.MinValue);
+                    shortBuf[i, j] = (short)((ushort)((buf[i * this.Channels.Count + j] + 10) / 20 * UInt16.MaxValue) + short.MinValue);
                 }
             }
 
-            this.WriteRawData(pShortBuf, timeout);
-            pShortBuf = null;
+            this.WriteRawData(shortBuf, timeout);
+            shortBuf = null;
             GC.Collect();
         }
 
@@ -338,7 +338,7 @@ namespace PELDATIX
             }
 
             IntPtr adjustBuf = IntPtr.Zero;
-            int saveToWrite = 0;
+            int repeatedLength = 0;
             uint numAdjustedLength = 0;
 
             this._threadException.ReportThreadExceptions();
@@ -375,16 +375,16 @@ namespace PELDATIX
                 case AOMode.ContinuousWrapping:
                     {
                         int times = 1;
-                        saveToWrite = sampleToWrite;
+                        repeatedLength = sampleToWrite;
                         // Repeats the user waveform until the length is a multiple of 512 samples
                         // or reaches 20480 samples, whichever happens first. Example: 1000 samples
                         // becomes 21 copies = 21000, which stops the loop on the size limit even
                         // though 21000 is not a multiple of 512.
-                        while (saveToWrite % this._devHandle.AODBFBlockSize != 0 || saveToWrite < this._doublebufferSizeMin)
+                        while (repeatedLength % this._devHandle.AODBFBlockSize != 0 || repeatedLength < this._doublebufferSizeMin)
                         {
                             times++;
-                            saveToWrite += sampleToWrite;
-                            if (saveToWrite >= this._doublebufferSizeMin)
+                            repeatedLength += sampleToWrite;
+                            if (repeatedLength >= this._doublebufferSizeMin)
                             {
                                 break;
                             }
@@ -546,10 +546,10 @@ namespace PELDATIX
             {
                 case AOMode.Finite:
                     {
-                        var saveToWrite = buf.GetLength(0);
-                        uint numAdjustedLength = GetNearestOfMBlocksize((uint)saveToWrite, this._devHandle.AODBFBlockSize);
+                        var samplesToWrite = buf.GetLength(0);
+                        uint numAdjustedLength = GetNearestOfMBlocksize((uint)samplesToWrite, this._devHandle.AODBFBlockSize);
                         adjustBuf = new short[numAdjustedLength, buf.GetLength(1)];
-                        for (int i = 0; i < saveToWrite; i++)
+                        for (int i = 0; i < samplesToWrite; i++)
                         {
                             for (int j = 0; j < buf.GetLength(1); j++)
                             {
@@ -557,11 +557,11 @@ namespace PELDATIX
                             }
                         }
 
-                        for (int i = saveToWrite; i < numAdjustedLength; i++)
+                        for (int i = samplesToWrite; i < numAdjustedLength; i++)
                         {
                             for (int j = 0; j < buf.GetLength(1); j++)
                             {
-                                adjustBuf[i, j] = buf[saveToWrite - 1, j];
+                                adjustBuf[i, j] = buf[samplesToWrite - 1, j];
                             }
                         }
 
@@ -575,14 +575,14 @@ namespace PELDATIX
                 case AOMode.ContinuousWrapping:
                     {
                         int times = 1;
-                        int saveToWrite = buf.GetLength(0);
+                        int repeatedLength = buf.GetLength(0);
 
-                        while (saveToWrite % this._devHandle.AODBFBlockSize != 0 || saveToWrite < this._doublebufferSizeMin)
+                        while (repeatedLength % this._devHandle.AODBFBlockSize != 0 || repeatedLength < this._doublebufferSizeMin)
                         {
                             times++;
-                            saveToWrite += buf.GetLength(0);
+                            repeatedLength += buf.GetLength(0);
 
-                            if (saveToWrite >= this._doublebufferSizeMin)
+                            if (repeatedLength >= this._doublebufferSizeMin)
                             {
                                 break;
                             }
@@ -624,7 +624,7 @@ namespace PELDATIX
                 this._bufLenInSamples = adjustBuf.GetLength(0);
             }
 
-            int theChDuratNum = 0;
+            int samplesPerChannel = 0;
             //  Mark and UnMark must called under lock protection
             lock (this._startedLock)
             {
@@ -648,9 +648,9 @@ namespace PELDATIX
                     _localBuffer.Enqueue(adjustBuf);
                     if (adjustBuf != null)
                     {
-                        theChDuratNum = adjustBuf.Length / this.Channels.Count;
+                        samplesPerChannel = adjustBuf.Length / this.Channels.Count;
                     }
-                    JYLog.Print(JYLogLevel.DEBUG, "First Write {0} Samples...", theChDuratNum);
+                    JYLog.Print(JYLogLevel.DEBUG, "First Write {0} Samples...", samplesPerChannel);
                     return;
                 }
             }
@@ -905,7 +905,7 @@ namespace PELDATIX
             //  Check if AO Active, if yes, reset AO Async clear
             this._devHandle.AOReserved = true;
             short error = USB61903Import.UD_AO_AsyncCheck(this._devHandle.CardID,
-                out byte lyState,
+                out byte stopped,
                 out uint sampleCount);
             
             if (error != JYErrorCode.NoError)
@@ -915,7 +915,7 @@ namespace PELDATIX
 
             // Any previous asynchronous operation still on the card is cleared before the new
             // continuous write is issued.
-            if (lyState != 1)
+            if (stopped != 1)
             {
                 error = USB61903Import.UD_AO_AsyncClear(this._devHandle.CardID, out sampleCount, 0);
                 if (error < 0)
@@ -1300,8 +1300,7 @@ namespace PELDATIX
         private int ConfigContAO()
         {
             this._enableAODbfMode = true;
-            // Despite its name, this is samples per channel currently held in the ring.
-            var chCount = this._localBuffer.NumOfElement / this.Channels.Count;
+            var samplesPerChannel = this._localBuffer.NumOfElement / this.Channels.Count;
             //  Double buffer
             switch (this.Mode)
             {
@@ -1309,9 +1308,9 @@ namespace PELDATIX
                     this._enableAODbfMode = false;
                     return JYErrorCode.CannotCall;
                 case AOMode.ContinuousWrapping:
-                    if (chCount % this._devHandle.AODBFBlockSize == 0)
+                    if (samplesPerChannel % this._devHandle.AODBFBlockSize == 0)
                     {
-                        this._AODoubleBuffSize = (uint)chCount;
+                        this._AODoubleBuffSize = (uint)samplesPerChannel;
                         this._enableHardwareWrapping = true;
                     }
                     else
@@ -1319,7 +1318,7 @@ namespace PELDATIX
                         // The size is rounded up to a block multiple and then one block is taken
                         // off, so it never exceeds the queued data. Example with 512-sample
                         // blocks: 1300 becomes 1536 - 512 = 1024.
-                        this._AODoubleBuffSize = GetNearestOfMBlocksize((uint)chCount,
+                        this._AODoubleBuffSize = GetNearestOfMBlocksize((uint)samplesPerChannel,
                                                                         this._devHandle.AODBFBlockSize);
                         this._AODoubleBuffSize -= _devHandle.AODBFBlockSize;
                         this._enableHardwareWrapping = false;
@@ -1405,7 +1404,7 @@ namespace PELDATIX
                 return isStoped = this.GetFiniteAOState();
             }
 
-            byte bufferID = 0;
+            byte halfReady = 0;
             isStoped = false;
             if (!this._aoStarted)
             {
@@ -1414,7 +1413,7 @@ namespace PELDATIX
             }
 
             short error = USB61903Import.UD_AO_AsyncDblBufferHalfReady(this._devHandle.CardID,
-                out bufferID);
+                out halfReady);
 
             if (error != JYErrorCode.NoError)
             {
@@ -1422,15 +1421,15 @@ namespace PELDATIX
                 return false;
             }
 
-            // A non-zero ID means a half buffer is ready to be refilled.
-            return bufferID != 0;
+            // Non-zero means a half buffer is ready to be refilled.
+            return halfReady != 0;
         }
 
         private bool GetFiniteAOState()
         {
             short error = 0;
             error = USB61903Import.UD_AO_AsyncCheck(this._devHandle.CardID,
-                                       out byte bufferID,
+                                       out byte stopped,
                                        out uint accessCnt);
             if (error != JYErrorCode.NoError)
             {
@@ -1439,7 +1438,7 @@ namespace PELDATIX
 
             if (!_aoStarted)
                 return false;
-            return bufferID != 0;
+            return stopped != 0;
         }
         #endregion
     }

@@ -319,7 +319,7 @@ namespace PELDATIX
 
             // 设置时间
             uint low = 0;
-            uint high = 0, lowticks1 = 0, lowtick2 = 0;
+            uint high = 0, lReg1 = 0, lReg2 = 0;
             // Delay in seconds is converted to board clock ticks. For example, 0.001 s at 40 MHz
             // gives 40000.
             uint ticks = (uint)(Pulse.InitialDelay * _devHandle.BoardClkRate);
@@ -370,15 +370,15 @@ namespace PELDATIX
                 case COMode.SingleTrigContPulseGen:
                 case COMode.SingleTrigContPulseGenPWM:
                 case COMode.ContGatedPulseGenPWM:
-                    lowticks1 = low;
-                    lowtick2 = high;
+                    lReg1 = low;
+                    lReg2 = high;
                     break;
                 case COMode.SingleGatedPulseGen:
                 case COMode.SingleTrigPulseGen:
                 case COMode.RetrigSinglePulseGen:
                 case COMode.MultipleGatedPulseGen:
-                    lowticks1 = ticks;
-                    lowtick2 = high;
+                    lReg1 = ticks;
+                    lReg2 = high;
                     break;
                 default:
                     break;
@@ -392,8 +392,8 @@ namespace PELDATIX
             result = USB61903Import.UD_GPTC_Setup_N(_devHandle.CardID, (ushort)_channelID, (ushort)_applicationType,
                 ctr_mode,
                 polarity,
-                lowticks1,
-                lowtick2,
+                lReg1,
+                lReg2,
                 count);
             
             if (result < 0)
