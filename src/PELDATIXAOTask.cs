@@ -765,7 +765,7 @@ namespace PELDATIX
             }
         }
         #endregion
-        #region 别无所求
+        #region 等待完成
         public bool WaitUntilDone(int timeout = -1)
         {
             this._threadException.ReportThreadExceptions();
